@@ -1,0 +1,100 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Net;
+using Newtonsoft.Json;
+
+namespace GetShaamToken
+{
+    /// <summary>
+    /// Posts the invoice JSON built by Globals to the approval endpoint, using the access and
+    /// refresh tokens held in Globals.
+    /// </summary>
+    class ApproveInvoiceWithShaam
+    {
+
+        /// <summary>
+        /// Returns a status string: "Ok", the response Message, or an HTTP status name. ApproveCode
+        /// is empty unless a confirmation number of three or more characters came back.
+        /// </summary>
+        public String GetShaamInvoiceId(Globals glb,out string ApproveCode,out string message)
+        {
+            var request_object = glb.Inv_json;
+            var approve_api_url = glb.ApproveEndpoint;
+            var client = new HttpClient();
+            var request = new HttpRequestMessage(HttpMethod.Post, approve_api_url);
+            request.Headers.Add("Authorization", "Bearer "+ glb.Token);
+            request.Headers.Add("Accept", "application/json");
+            request.Headers.Add("method", "POST");
+            request.Headers.Add("application", "x-www-form-urlencoded");
+            request.Headers.Add("refresh_token", glb.RefToken);
+            request.Content = new StringContent(request_object, Encoding.UTF8, "application/json");
+            // These defaults mark the no-response case; the checks after the using block test for
+            // the exact text "Bad request".
+            ApproveCode = "";
+            message = "Bad request";
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            var response = client.SendAsync(request);
+            string responseBody = "";
+            string status = "Ok";
+            using (var responter = response)
+            {
+                if (responter.Result.IsSuccessStatusCode)
+                {   
+                    // Blocks on the async call, so this runs synchronously on the calling thread.
+                    responseBody = responter.Result.Content.ReadAsStringAsync().Result;
+                    try
+                    {
+                        Resp resp = (Resp)Newtonsoft.Json.JsonConvert.DeserializeObject(responseBody, typeof(Resp));
+                        ApproveCode = resp.Confirmation_Number.ToString();
+                        // A confirmation number shorter than three characters is treated as a
+                        // rejection, and the error texts are pulled out of Message.
+                        if (ApproveCode.Length<3)
+                        {
+                            ApproveCode = "";
+                            message = "";
+                            // Each piece after the first "errors" is expected to hold one error.
+                            // The text after "message" and before the next comma is taken.
+                            string[] errs = resp.Message.ToString().Split(new string[] { "errors" }, StringSplitOptions.None);
+                            for (int x = 1; x < errs.Length; x++)
+                            {
+
+                                // The 10 skips the word "message" (7 characters) plus three more
+                                // characters before the value starts. If "message" is absent,
+                                // IndexOf gives -1, so v1 becomes 9.
+                                int v1 = errs[x].IndexOf("message") + 10;
+                                int v2 = errs[x].IndexOf(",", v1);
+                                // The extra -1 drops the last character before the comma, expected
+                                // to be the closing quote. If no comma follows, v2 is -1 and
+                                // Substring throws, which lands in the catch below.
+                                message = message + errs[x].Substring(v1, v2 - v1 - 1) + "\r\n";
+                            }
+                        }else
+                        {
+                            message = resp.Message.ToString();
+                            status = resp.Message.ToString();
+                        }
+                    }
+                    catch
+                    {
+                        // Any parse or extraction failure reports the raw body as the message and
+                        // the HTTP status name as the status.
+                        message = responter.Result.Content.ReadAsStringAsync().Result;
+                        status = responter.Result.StatusCode.ToString();
+                    }
+                };
+            }
+            // Still "Bad request" only when the response was not a success code, so the status
+            // name replaces "Ok".
+            if (message == "Bad request")
+            {
+                status = response.Result.StatusCode.ToString();
+            }
+            if (message == "Bad request")
+            {
+                message = message + " Error - " + response.Result.StatusCode.ToString();
+            }
+            return status;
+        }
+    }
+}
