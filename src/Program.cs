@@ -18,9 +18,8 @@ namespace GetShaamToken
             string ApproveCode = "";
             string message = String.Empty;
             String code_shaam = "";
-            // Expr is parsed with the current culture, but it is written as dd/MM/yyyy. A culture
-            // expecting month first can misread it or throw.
-            if ((Convert.ToDateTime(glb.Expr) - DateTime.Now).TotalMinutes < 1)
+            // Expr is parsed in the dd/MM/yyyy HH:mm:ss format that GetToken writes it in.
+            if ((DateTime.ParseExact(glb.Expr, "dd/MM/yyyy HH:mm:ss", null) - DateTime.Now).TotalMinutes < 1)
             {
                 GetToken Get_The_Token = new GetToken();
                 Get_The_Token.GetTheToken(glb);
