@@ -61,15 +61,12 @@ namespace GetShaamToken.Stubs
                 string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 HttpStatusCode status;
                 string reply;
-                lock (this)
-                {
-                    if (context.Request.Url.AbsolutePath == "/token")
-                        status = IssueTokens(context.Request.Headers["Authorization"], body, out reply);
-                    else if (context.Request.Url.AbsolutePath == "/approve")
-                        status = Approve(context.Request.Headers["Authorization"], body, out reply);
-                    else
-                        status = Answer(HttpStatusCode.NotFound, out reply, "");
-                }
+                if (context.Request.Url.AbsolutePath == "/token")
+                    status = IssueTokens(context.Request.Headers["Authorization"], body, out reply);
+                else if (context.Request.Url.AbsolutePath == "/approve")
+                    status = Approve(context.Request.Headers["Authorization"], body, out reply);
+                else
+                    status = Answer(HttpStatusCode.NotFound, out reply, "");
                 byte[] bytes = Encoding.UTF8.GetBytes(reply);
                 context.Response.StatusCode = (int)status;
                 context.Response.ContentType = "application/json";
