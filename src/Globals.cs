@@ -110,8 +110,8 @@ namespace GetShaamToken
         public String Expr;
         public String RefExpr;
         /// <summary>
-        /// Writes the approval outcome and the current tokens back. Token fields emptied by a
-        /// failed refresh are stored as empty too.
+        /// Writes the approval outcome and the current tokens back. After a failed refresh, which
+        /// leaves RefToken empty, the stored tokens are kept for the next run to refresh with.
         /// </summary>
         public void SaveResult(String code, String ApproveCode, String message)
         {
@@ -120,10 +120,13 @@ namespace GetShaamToken
             reg_local.SetValue("HeshToken", ApproveCode);
             reg_local.SetValue("Message", message);
             reg_local.SetValue("HeshTokenCode", code);
-            reg_local.SetValue("Refresh_token", RefToken);
-            reg_local.SetValue("Access_token", Token);
-            reg_local.SetValue("Expiered", Expr);
-            reg_local.SetValue("Ref_Expiered", RefExpr);
+            if (!String.IsNullOrEmpty(RefToken))
+            {
+                reg_local.SetValue("Refresh_token", RefToken);
+                reg_local.SetValue("Access_token", Token);
+                reg_local.SetValue("Expiered", Expr);
+                reg_local.SetValue("Ref_Expiered", RefExpr);
+            }
             reg_local.Close();
 
         }

@@ -120,8 +120,9 @@ namespace GetShaamToken.Tests
         }
 
         [Fact]
-        public void WrongClientSecretReportsCode999AndEmptiesTokens()
+        public void WrongClientSecretReportsCode999AndKeepsStoredTokens()
         {
+            var stored = Key();
             SetKey("UserSecret", "wrong-secret");
 
             Assert.Equal(255, Run());
@@ -130,7 +131,7 @@ namespace GetShaamToken.Tests
             Assert.Equal("Can't get token, check auth code", key["Message"]);
             Assert.Equal("", key["HeshToken"]);
             foreach (string name in new[] { "Access_token", "Refresh_token", "Expiered", "Ref_Expiered" })
-                Assert.Equal("", key[name]);
+                Assert.Equal(stored[name], key[name]);
         }
 
         [Fact]
