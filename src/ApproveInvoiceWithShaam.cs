@@ -14,8 +14,9 @@ namespace GetShaamToken
     {
 
         /// <summary>
-        /// Returns a status string: "Ok", the response Message, or an HTTP status name. ApproveCode
-        /// is empty unless a confirmation number of three or more characters came back.
+        /// Returns a status string: "Ok", the response Message, an HTTP status name, or the reason
+        /// no reply came. ApproveCode is empty unless a confirmation number of three or more
+        /// characters came back.
         /// </summary>
         public String GetShaamInvoiceId(Globals glb,out string ApproveCode,out string message)
         {
@@ -35,6 +36,19 @@ namespace GetShaamToken
             message = "Bad request";
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             var response = client.SendAsync(request);
+            try
+            {
+                response.Wait();
+            }
+            catch (AggregateException e)
+            {
+                // No reply came at all (network failure, DNS error or timeout): the reason takes
+                // the place of the status name.
+                request.Dispose();
+                client.Dispose();
+                message = message + " Error - " + e.GetBaseException().Message;
+                return e.GetBaseException().Message;
+            }
             string responseBody = "";
             string status = "Ok";
             using (var responter = response)
@@ -94,6 +108,9 @@ namespace GetShaamToken
             {
                 message = message + " Error - " + response.Result.StatusCode.ToString();
             }
+            response.Result.Dispose();
+            request.Dispose();
+            client.Dispose();
             return status;
         }
     }

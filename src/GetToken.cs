@@ -63,6 +63,15 @@ namespace GetShaamToken
             glb.Expr = "";
             glb.RefExpr = "";
             var response = client.SendAsync(request);
+            try
+            {
+                response.Wait();
+            }
+            catch (AggregateException)
+            {
+                // No reply came at all (network failure, DNS error or timeout).
+                return false;
+            }
             using (var responter = response)
             {
 

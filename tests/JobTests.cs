@@ -135,6 +135,27 @@ namespace GetShaamToken.Tests
         }
 
         [Fact]
+        public void UnreachableEndpointsAreReportedAndNewTokensSaved()
+        {
+            string closed = "http://127.0.0.1:" + FreePort() + "/";
+            string tokenEndpoint = Key()["TokenEndPoint"];
+            SetKey("TokenEndPoint", closed + "token");
+
+            Assert.Equal(255, Run());
+            var key = Key();
+            Assert.Equal("999", key["HeshTokenCode"]);
+            Assert.Equal("first-refresh-token", key["Refresh_token"]);
+
+            SetKey("TokenEndPoint", tokenEndpoint);
+            SetKey("ApprovalEndPoing", closed + "approve");
+            Assert.Equal(99, Run());
+            key = Key();
+            Assert.Equal("", key["HeshToken"]);
+            Assert.Equal("Bad request Error - " + key["HeshTokenCode"], key["Message"]);
+            Assert.NotEqual("first-refresh-token", key["Refresh_token"]);
+        }
+
+        [Fact]
         public void RejectedInvoiceGivesEachErrorOnItsOwnLine()
         {
             SetKey("CustName", "");
