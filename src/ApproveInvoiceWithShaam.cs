@@ -14,8 +14,8 @@ namespace GetShaamToken
     {
 
         /// <summary>
-        /// Returns a status string: "Ok", the response Message, an HTTP status name, or the reason
-        /// no reply came. ApproveCode is empty unless a confirmation number of three or more
+        /// Returns a status string: the response Message, an HTTP status name, or the reason no
+        /// reply came. ApproveCode is empty unless a confirmation number of three or more
         /// characters came back.
         /// </summary>
         public String GetShaamInvoiceId(Globals glb,out string ApproveCode,out string message)
@@ -67,8 +67,9 @@ namespace GetShaamToken
                         {
                             ApproveCode = "";
                             message = "";
+                            status = resp.Message.ToString();
                             // Each piece after the first "errors" is expected to hold one error.
-                            // The text after "message" and before the next comma is taken.
+                            // The text after "message" and before the next quote and comma is taken.
                             string[] errs = resp.Message.ToString().Split(new string[] { "errors" }, StringSplitOptions.None);
                             for (int x = 1; x < errs.Length; x++)
                             {
@@ -77,10 +78,10 @@ namespace GetShaamToken
                                 // characters before the value starts. If "message" is absent,
                                 // IndexOf gives -1, so v1 becomes 9.
                                 int v1 = errs[x].IndexOf("message") + 10;
-                                int v2 = errs[x].IndexOf(",", v1);
-                                // The extra -1 drops the last character before the comma, expected
-                                // to be the closing quote. If no comma follows, v2 is -1 and
-                                // Substring throws, which lands in the catch below.
+                                int v2 = errs[x].IndexOf("\",", v1) + 1;
+                                // v2 is the comma after the closing quote, so a comma inside the
+                                // text is kept; the extra -1 drops that quote. If none follows, v2
+                                // is 0 and Substring throws, which lands in the catch below.
                                 message = message + errs[x].Substring(v1, v2 - v1 - 1) + "\r\n";
                             }
                         }else

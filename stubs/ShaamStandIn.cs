@@ -112,7 +112,6 @@ namespace GetShaamToken.Stubs
             try { invoice = JObject.Parse(body); }
             catch (JsonException) { return Answer(HttpStatusCode.BadRequest, out reply, "{\"error\":\"invalid_json\"}"); }
 
-            // Each error text is cut at its first comma by the caller, so none holds one.
             var errors = new List<object>();
             if (String.IsNullOrWhiteSpace((string)invoice["Customer_Name"]))
                 errors.Add(Error("Customer_Name", "Customer name is missing"));
@@ -120,7 +119,7 @@ namespace GetShaamToken.Stubs
                 if (((string)invoice[field] ?? "").Length != 9)
                     errors.Add(Error(field, field + " must have nine digits"));
             if ((decimal?)invoice["Payment_Amount_Including_VAT"] != (decimal?)invoice["Payment_Amount"] + (decimal?)invoice["VAT_Amount"])
-                errors.Add(Error("Payment_Amount_Including_VAT", "Amount including VAT is not the payment amount plus VAT"));
+                errors.Add(Error("Payment_Amount_Including_VAT", "Amount including VAT is wrong, it must be the payment amount plus VAT"));
             if (errors.Count > 0)
                 return Answer(HttpStatusCode.OK, out reply, JsonConvert.SerializeObject(new
                 {

@@ -164,7 +164,8 @@ namespace GetShaamToken.Tests
             Assert.Equal(99, Run());
             var key = Key();
             Assert.Equal("", key["HeshToken"]);
-            Assert.Equal("Customer name is missing\r\nAmount including VAT is not the payment amount plus VAT\r\n", key["Message"]);
+            Assert.Equal("Customer name is missing\r\nAmount including VAT is wrong, it must be the payment amount plus VAT\r\n", key["Message"]);
+            Assert.StartsWith("[{\"errors\":", key["HeshTokenCode"]);
         }
 
         [Fact]
