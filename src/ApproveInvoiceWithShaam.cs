@@ -20,16 +20,14 @@ namespace GetShaamToken
         /// </summary>
         public String GetShaamInvoiceId(Globals glb,out string ApproveCode,out string message)
         {
-            var request_object = glb.Inv_json;
-            var approve_api_url = glb.ApproveEndpoint;
             var client = new HttpClient();
-            var request = new HttpRequestMessage(HttpMethod.Post, approve_api_url);
+            var request = new HttpRequestMessage(HttpMethod.Post, glb.ApproveEndpoint);
             request.Headers.Add("Authorization", "Bearer "+ glb.Token);
             request.Headers.Add("Accept", "application/json");
             request.Headers.Add("method", "POST");
             request.Headers.Add("application", "x-www-form-urlencoded");
             request.Headers.Add("refresh_token", glb.RefToken);
-            request.Content = new StringContent(request_object, Encoding.UTF8, "application/json");
+            request.Content = new StringContent(glb.Inv_json, Encoding.UTF8, "application/json");
             // These defaults mark the no-response case; the checks after the using block test for
             // the exact text "Bad request".
             ApproveCode = "";
@@ -51,15 +49,15 @@ namespace GetShaamToken
             }
             string responseBody = "";
             string status = "Ok";
-            using (var responter = response)
+            using (response)
             {
-                if (responter.Result.IsSuccessStatusCode)
+                if (response.Result.IsSuccessStatusCode)
                 {   
                     // Blocks on the async call, so this runs synchronously on the calling thread.
-                    responseBody = responter.Result.Content.ReadAsStringAsync().Result;
+                    responseBody = response.Result.Content.ReadAsStringAsync().Result;
                     try
                     {
-                        Resp resp = (Resp)Newtonsoft.Json.JsonConvert.DeserializeObject(responseBody, typeof(Resp));
+                        Resp resp = JsonConvert.DeserializeObject<Resp>(responseBody);
                         ApproveCode = resp.Confirmation_Number.ToString();
                         // A confirmation number shorter than three characters is treated as a
                         // rejection, and the error texts are pulled out of Message.
@@ -76,13 +74,13 @@ namespace GetShaamToken
 
                                 // The 10 skips the word "message" (7 characters) plus three more
                                 // characters before the value starts. If "message" is absent,
-                                // IndexOf gives -1, so v1 becomes 9.
-                                int v1 = errs[x].IndexOf("message") + 10;
-                                int v2 = errs[x].IndexOf("\",", v1) + 1;
-                                // v2 is the comma after the closing quote, so a comma inside the
-                                // text is kept; the extra -1 drops that quote. If none follows, v2
-                                // is 0 and Substring throws, which lands in the catch below.
-                                message = message + errs[x].Substring(v1, v2 - v1 - 1) + "\r\n";
+                                // IndexOf gives -1, so text_start becomes 9.
+                                int text_start = errs[x].IndexOf("message") + 10;
+                                int text_end = errs[x].IndexOf("\",", text_start) + 1;
+                                // text_end is the comma after the closing quote, so a comma inside
+                                // the text is kept; the extra -1 drops that quote. If none follows,
+                                // text_end is 0 and Substring throws, which lands in the catch below.
+                                message = message + errs[x].Substring(text_start, text_end - text_start - 1) + "\r\n";
                             }
                         }else
                         {
@@ -94,8 +92,8 @@ namespace GetShaamToken
                     {
                         // Any parse or extraction failure reports the raw body as the message and
                         // the HTTP status name as the status.
-                        message = responter.Result.Content.ReadAsStringAsync().Result;
-                        status = responter.Result.StatusCode.ToString();
+                        message = response.Result.Content.ReadAsStringAsync().Result;
+                        status = response.Result.StatusCode.ToString();
                     }
                 };
             }
