@@ -29,13 +29,12 @@ namespace GetShaamToken
             TaxGovClientId = reg_local.GetValue("UserId").ToString();
             TaxGovClientSecret = reg_local.GetValue("UserSecret").ToString();
             reg_local.Close();
-            var token_api_url = glb.ShaamTokenEndpoint;
 
             // HTTP Basic credentials: Base64 of "id:secret" encoded as ASCII, so non-ASCII
             // characters in either value are not sent as-is.
-            string encoded = System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(TaxGovClientId + ":" + TaxGovClientSecret));
+            string encoded = Convert.ToBase64String(Encoding.ASCII.GetBytes(TaxGovClientId + ":" + TaxGovClientSecret));
             var client = new HttpClient();
-            var request = new HttpRequestMessage(HttpMethod.Post, token_api_url);
+            var request = new HttpRequestMessage(HttpMethod.Post, glb.ShaamTokenEndpoint);
             request.Headers.Add("grant_type", "authorization_code");
             request.Headers.Add("method", "POST");
             request.Headers.Add("Authorization", "Basic " + encoded);
@@ -55,7 +54,7 @@ namespace GetShaamToken
                 });
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             var responseBody = "";
-            bool toke_ok = false;
+            bool token_ok = false;
             // Clearing these before the call means any failure leaves RefToken empty, which
             // Program treats as fatal.
             glb.Token = "";
@@ -72,12 +71,12 @@ namespace GetShaamToken
                 // No reply came at all (network failure, DNS error or timeout).
                 return false;
             }
-            using (var responter = response)
+            using (response)
             {
 
-                if (responter.Result.IsSuccessStatusCode)
+                if (response.Result.IsSuccessStatusCode)
                 {
-                    responseBody = responter.Result.Content.ReadAsStringAsync().Result;
+                    responseBody = response.Result.Content.ReadAsStringAsync().Result;
                 };
             }
             if(responseBody != "")
@@ -91,20 +90,20 @@ namespace GetShaamToken
                     // expires_in 3600 at 10:00 gives 11:00 the same day.
                     glb.Expr = DateTime.Now.AddSeconds((int)d["expires_in"]).ToString("dd/MM/yyyy HH:mm:ss");
                     glb.RefExpr = DateTime.Now.AddSeconds((int)d["refresh_token_expires_in"]).ToString("dd/MM/yyyy HH:mm:ss");
-                     toke_ok = true;
+                    token_ok = true;
                 }
                 catch 
                 {
                     // A missing or non-integer field lands here. Fields assigned before the
                     // failure keep their new values, but the method still returns false.
-                    toke_ok = false; 
+                    token_ok = false;
                 }
             }
             else
             {
                 return false;
             }
-            return toke_ok;
+            return token_ok;
         }
     }
 }
