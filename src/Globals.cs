@@ -59,7 +59,7 @@ namespace GetShaamToken
             Invoice.Add("Invoice_Note", "");
             // Invoice action
             Invoice.Add("Action", 1);
-            // Invoice Areival Information - Vehicle 
+            // Invoice Arrival Information - Vehicle
             Invoice.Add("Vehicle_License_Number", 1);
             Invoice.Add("Phone_Of_Driver", "0");
             // The arrival date reuses the issuance date value.
@@ -92,10 +92,9 @@ namespace GetShaamToken
             };
             Invoice.Add("Items", lines);
             reg_local.Close();
-             // The dictionary keys become the JSON property names exactly, including the space in
-             // "Additional information".
-             Inv_json = JsonConvert.SerializeObject(Invoice);
-            reg_local.Close();
+            // The dictionary keys become the JSON property names exactly, including the space in
+            // "Additional information".
+            Inv_json = JsonConvert.SerializeObject(Invoice);
         }
         public String ShaamTokenEndpoint;
         public String TaxOpenAPIUrl;
