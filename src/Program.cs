@@ -30,8 +30,8 @@ namespace GetShaamToken
                 glb.SaveResult("999", "", "Can't get token, check auth code");
                 Environment.Exit(-1);
             }
-            ApproveInvoiceWithShaam status_of_approval = new ApproveInvoiceWithShaam();
-            code_shaam = status_of_approval.GetShaamInvoiceId(glb, out ApproveCode, out message);
+            ApproveInvoiceWithShaam approval = new ApproveInvoiceWithShaam();
+            code_shaam = approval.GetShaamInvoiceId(glb, out ApproveCode, out message);
             glb.SaveResult(code_shaam, ApproveCode, message);
 
             // Exit code 99 means the flow ran to the end. It does not mean the invoice was
