@@ -16,7 +16,7 @@ namespace GetShaamToken.Tests
 {
     // Each test runs the built GetShaamToken.exe under mono as its caller does: the key in a
     // throwaway HOME's Mono registry, the endpoints on a stand-in at a free loopback port.
-    public class JobTests : IDisposable
+    public class ProgramTests : IDisposable
     {
         const string DateFormat = "dd/MM/yyyy HH:mm:ss";
         static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -24,7 +24,7 @@ namespace GetShaamToken.Tests
         readonly string keyFile;
         readonly ShaamStandIn standIn;
 
-        public JobTests()
+        public ProgramTests()
         {
             int port = FreePort();
             standIn = new ShaamStandIn(port, "demo-client", "demo-secret", "first-refresh-token");
